@@ -20,6 +20,33 @@ namespace WelmeDor
         private Coroutine lootRunCoroutine;
 
         private int selectedEnemyMaster;
+        private readonly List<CharacterBody> practiceBodies = new List<CharacterBody>();
+        private readonly List<RoR2.CharacterAI.BaseAI> practiceAIs = new List<RoR2.CharacterAI.BaseAI>();
+        private float nextPracticeCache;
+        private float nextPracticeUpdate;
+        private bool lastPracticeFreeze;
+        private bool lastPracticeDisableAI;
+        private bool lastPracticeFullPause;
+        private bool lootContainers = true;
+        private bool lootShops = true;
+        private bool lootDrones = true;
+        private bool lootEquipmentBarrels = true;
+        private ConfigEntry<string> lootRunExcludedNames;
+        private int selectedRecoveryPlayer;
+        private PickupIndex selectedPickup = PickupIndex.none;
+        private int spawnQuantity = 1;
+        private PickupIndex lastGivenPickup = PickupIndex.none;
+        private int lastGivenCount;
+        private readonly List<GameObject> enemyMasterPrefabs = new List<GameObject>();
+        private int enemyQuantity = 1;
+        private float enemySpawnDistance = 10f;
+        private readonly List<CharacterMaster> lorbetixSpawnedMasters = new List<CharacterMaster>();
+
+        private bool IsMonsterBody(CharacterBody body)
+        {
+            return body != null && body.healthComponent != null && body.healthComponent.alive &&
+                body.teamComponent != null && body.teamComponent.teamIndex == TeamIndex.Monster;
+        }
 
         private void RefreshPracticeCache()
         {
@@ -488,6 +515,26 @@ namespace WelmeDor
             return isContainer && lootContainers;
         }
 
+        private bool LootRunNameExcluded(string text)
+        {
+            // Entries are comma-separated, trimmed and lower-cased. Blank entries are ignored.
+            foreach (string entry in lootRunExcludedNames.Value.Split(','))
+            {
+                string name = entry.Trim().ToLowerInvariant();
+                if (name.Length > 0 && text.Contains(name))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        private PlayerCharacterMasterController SelectedRecoveryPlayer()
+        {
+            IReadOnlyList<PlayerCharacterMasterController> players = PlayerCharacterMasterController.instances;
+            return selectedRecoveryPlayer >= 0 && selectedRecoveryPlayer < players.Count ? players[selectedRecoveryPlayer] : null;
+        }
+
         private CharacterBody SelectedLootRunBody()
         {
             PlayerCharacterMasterController selected = SelectedRecoveryPlayer();
@@ -857,6 +904,18 @@ namespace WelmeDor
             }
             lorbetixSpawnedMasters.Clear();
             status = "Despawned " + despawned + " tracked enemies";
+        }
+
+        private bool IsSpawnablePickup(PickupDef def)
+        {
+            return def != null && (def.itemIndex != ItemIndex.None || def.equipmentIndex != EquipmentIndex.None);
+        }
+
+        private string PickupName(PickupDef def)
+        {
+            string name = Language.GetString(def.nameToken);
+            // As in EnemyDisplayName, an unchanged or blank token falls back to the internal name.
+            return string.IsNullOrWhiteSpace(name) || name == def.nameToken ? def.internalName : name;
         }
 
         private void GiveSelectedPickup()

@@ -14,6 +14,38 @@ namespace WelmeDor
 {
     public sealed partial class Plugin : BaseUnityPlugin
     {
+        const string NetworkVersion="4.5.19";
+        string status="Ready",lastSubsystemError="";
+        float difficultyRate=1f,teleporterRate=1f,jumpHeightMultiplier=1f,moveMultiplier=1f,attackMultiplier=1f,damageMultiplier=1f;int extraJumps;
+        Run trackedRun;float lastRunTime,realSessionTime,nextDifficultyRecalc;int trackedStageClearCount=-1;
+        string pendingCheckpointRaw="";bool pendingCheckpointRestore;Coroutine pendingRestoreCoroutine;float saveQuitConfirmUntil;
+        int spawnPressureMode;float nextSpawnPressureApply;bool guaranteedShrineChance;readonly HashSet<HoldoutZoneController> hookedZones=new HashSet<HoldoutZoneController>();
+        readonly Queue<PendingHostRequest> requestQueue=new Queue<PendingHostRequest>();readonly List<string> requestHistory=new List<string>();readonly Dictionary<int,float> requestCooldowns=new Dictionary<int,float>();
+        RunControlRequest pendingRequest;NetworkConnection pendingConnection;bool autoApproveRequests,serverHandlerRegistered;NetworkClient registeredClient;
+        readonly Dictionary<string,List<LoadoutEntry>> opLoadouts=new Dictionary<string,List<LoadoutEntry>>();string loadedLoadoutCharacter="";
+        // Text fields are percent-encoded, so they hold no '|', ',' or ':'.
+        static string EncodeText(string text){return Uri.EscapeDataString(text??"");}
+        static string DecodeText(string text){return Uri.UnescapeDataString(text??"");}
+        string SaveKey(){return "Save_"+CurrentCharacterKey().Replace(".","_").Replace(" ","_");}
+        void CreateCheckpoint()
+        {
+            var b=GetBody();var run=Run.instance;
+            if(!NetworkServer.active||run==null||b==null||b.inventory==null){status="Start a run as host first";return;}
+            // The fields are the ones RestoreCheckpoint reads, in its order.
+            var inv=b.inventory;var c=CultureInfo.InvariantCulture;var equipment=EquipmentCatalog.GetEquipmentDef(inv.currentEquipmentIndex);
+            string items=string.Join(",",PickupCatalog.allPickups.Where(p=>p!=null&&p.itemIndex!=ItemIndex.None&&inv.GetItemCount(p.itemIndex)>0).Select(p=>p.internalName+":"+inv.GetItemCount(p.itemIndex)));
+            string map=SceneManager.GetActiveScene().name;
+            string raw=string.Join("|",new[]{EncodeText(CurrentCharacterKey()),EncodeText(map),EncodeText(equipment!=null?equipment.name:""),EncodeText(items),(b.master!=null?b.master.money:0).ToString(c),
+                run.GetRunStopwatch().ToString("R",c),difficultyRate.ToString("R",c),teleporterRate.ToString("R",c),jumpHeightMultiplier.ToString("R",c),moveMultiplier.ToString("R",c),attackMultiplier.ToString("R",c),damageMultiplier.ToString("R",c),
+                extraJumps.ToString(c),(TeamManager.instance!=null?TeamManager.instance.GetTeamLevel(TeamIndex.Player):1).ToString(c),run.stageClearCount.ToString(c)});
+            // The old primaries move to the backup slots.
+            string key=SaveKey();var primary=Config.Bind("Run Saves",key+"_Primary","");var global=Config.Bind("Run Saves","Global_Primary","");
+            if(!string.IsNullOrEmpty(primary.Value))Config.Bind("Run Saves",key+"_Backup","").Value=primary.Value;
+            if(!string.IsNullOrEmpty(global.Value))Config.Bind("Run Saves","Global_Backup","").Value=global.Value;
+            primary.Value=raw;global.Value=raw;Config.Save();
+            status="Checkpoint saved: "+map+", Stage "+(run.stageClearCount+1);
+        }
+        bool SetSavedStageClearCount(Run run,int count){if(run==null||count<0)return false;run.stageClearCount=count;return true;}
         bool RestoreCheckpoint(string raw)
         {
             if(string.IsNullOrEmpty(raw))return false;
@@ -561,6 +593,7 @@ namespace WelmeDor
             RunControlResponse response=netMsg.ReadMessage<RunControlResponse>();
             status=response.message;
         }
+        private CharacterBody GetBody(){var user=LocalUserManager.GetFirstLocalUser();return user!=null?user.cachedBody:null;}
         private string CurrentCharacterKey()
         {
             var body=GetBody();
@@ -587,6 +620,21 @@ namespace WelmeDor
             // Dots and spaces become underscores, so "a.b c" gives "Loadout_a_b_c".
             return "Loadout_"+key.Replace(".","_").Replace(" ","_");
         }
+        void LoadCharacterLoadout(string key)
+        {
+            // Entries look like "Syringe:10" and bad ones are skipped. Only an empty entry gives the default OP loadout.
+            var list=new List<LoadoutEntry>();
+            string raw=Config.Bind("Loadouts",LoadoutConfigKey(key),"").Value;
+            foreach(var line in raw.Split(new[]{','},StringSplitOptions.RemoveEmptyEntries))
+            {
+                var bits=line.Trim().Split(':');int count;
+                if(bits.Length!=2||!int.TryParse(bits[1],out count)||count<=0)continue;
+                var p=PickupCatalog.allPickups.FirstOrDefault(x=>x!=null&&x.internalName==bits[0]);
+                if(IsSpawnablePickup(p))list.Add(new LoadoutEntry{pickup=p.pickupIndex,count=count});
+            }
+            if(string.IsNullOrWhiteSpace(raw)){AddDefaultItem(list,10,"Syringe","Soldier");AddDefaultItem(list,5,"Hoof","Goat");AddDefaultItem(list,5,"Crowbar","Crow");AddDefaultItem(list,3,"Behemoth","Brilliant");}
+            opLoadouts[key]=list;
+        }
         void AddDefaultItem(List<LoadoutEntry> list,int count,params string[] names)
         {
             PickupDef def=null;
@@ -607,5 +655,55 @@ namespace WelmeDor
             if(existing!=null)existing.count+=count;
             else list.Add(new LoadoutEntry{pickup=def.pickupIndex,count=count});
         }
+        CharacterMaster RequesterMaster(NetworkConnection conn)
+        {
+            // No connection means the host's own player.
+            if(conn==null){var b=GetBody();return b!=null?b.master:null;}
+            var p=PlayerCharacterMasterController.instances.FirstOrDefault(x=>x!=null&&x.networkUser!=null&&x.networkUser.connectionToClient==conn);
+            return p!=null?p.master:null;
+        }
+        bool ApplyRequestedLoadout(NetworkConnection conn)
+        {
+            var m=RequesterMaster(conn);var b=m!=null?m.GetBody():null;
+            if(b==null||b.inventory==null)return false;
+            if(!opLoadouts.ContainsKey(b.baseNameToken))LoadCharacterLoadout(b.baseNameToken);
+            int given=0;
+            foreach(var e in opLoadouts[b.baseNameToken])
+            {
+                var def=PickupCatalog.GetPickupDef(e.pickup);
+                if(def==null)continue;
+                if(def.itemIndex!=ItemIndex.None)b.inventory.GiveItemPermanent(def.itemIndex,e.count);else b.inventory.SetEquipmentIndex(def.equipmentIndex);
+                given++;
+            }
+            return given>0;
+        }
+        bool ApplyRequestedSummons(NetworkConnection conn)
+        {
+            var owner=RequesterMaster(conn);if(owner==null)return false;
+            var boosts=new List<LoadoutEntry>();AddDefaultItem(boosts,10,"BoostHp");AddDefaultItem(boosts,10,"BoostDamage");
+            int empowered=0;
+            foreach(var m in CharacterMaster.readOnlyInstancesList)
+            {
+                var b=m!=null&&m.minionOwnership!=null&&m.minionOwnership.ownerMaster==owner?m.GetBody():null;
+                if(b==null||b.healthComponent==null||!b.healthComponent.alive||m.inventory==null)continue;
+                foreach(var e in boosts)m.inventory.GiveItemPermanent(PickupCatalog.GetPickupDef(e.pickup).itemIndex,e.count);
+                empowered++;
+            }
+            return empowered>0;
+        }
+        class RunControlRequest:MessageBase
+        {
+            public int action;public float value;public string requester,version;
+            public override void Serialize(NetworkWriter w){w.Write(action);w.Write(value);w.Write(requester);w.Write(version);}
+            public override void Deserialize(NetworkReader r){action=r.ReadInt32();value=r.ReadSingle();requester=r.ReadString();version=r.ReadString();}
+        }
+        class RunControlResponse:MessageBase
+        {
+            public bool approved;public string message;
+            public override void Serialize(NetworkWriter w){w.Write(approved);w.Write(message);}
+            public override void Deserialize(NetworkReader r){approved=r.ReadBoolean();message=r.ReadString();}
+        }
+        class PendingHostRequest{public NetworkConnection connection;public RunControlRequest request;}
+        class LoadoutEntry{public PickupIndex pickup;public int count;}
     }
 }
