@@ -289,10 +289,12 @@ namespace WelmeDor
             // Only this key's slots are tried, never the global ones, primary first and then
             // backup.
             string raw=Config.Bind("Run Saves",SaveKey()+"_Primary","").Value;
+            // A failed restore that gives a reason, such as a stage mismatch, replaces this status.
+            status="No usable checkpoint found";
             if(!RestoreCheckpoint(raw))
             {
                 raw=Config.Bind("Run Saves",SaveKey()+"_Backup","").Value;
-                if(!RestoreCheckpoint(raw)){status="No usable checkpoint found";return;}
+                if(!RestoreCheckpoint(raw))return;
                 status="Primary failed; backup restored";
             }
         }
