@@ -43,7 +43,6 @@ namespace BepInEx.Logging
         readonly string source;
         public ManualLogSource(string source) { this.source = source; }
         void Log(string level, object data) => Console.WriteLine("[" + level + ":" + source + "] " + data);
-        public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
     }

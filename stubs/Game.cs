@@ -10,13 +10,13 @@ namespace RoR2
 {
     public enum ItemIndex { None = -1 }
     public enum EquipmentIndex { None = -1 }
-    public enum ItemTag { Any }
-    public enum TeamIndex { None = -1, Neutral, Player, Monster }
-    public enum CostTypeIndex { None, Money, LunarCoin }
+    public enum ItemTag { }
+    public enum TeamIndex { Neutral, Player, Monster }
+    public enum CostTypeIndex { None, Money }
     public enum Interactability { Disabled, ConditionsNotMet, Available }
     public enum DamageType { Generic }
 
-    public struct PickupIndex : IEquatable<PickupIndex>
+    public struct PickupIndex
     {
         public readonly int value;
         public PickupIndex(int value) { this.value = value; }
@@ -24,7 +24,6 @@ namespace RoR2
         public bool isValid => value >= 0 && value < PickupCatalog.defs.Count;
         public static bool operator ==(PickupIndex a, PickupIndex b) => a.value == b.value;
         public static bool operator !=(PickupIndex a, PickupIndex b) => a.value != b.value;
-        public bool Equals(PickupIndex other) => value == other.value;
         public override bool Equals(object o) => o is PickupIndex p && p.value == value;
         public override int GetHashCode() => value;
     }
@@ -298,7 +297,7 @@ namespace RoR2
     public class ChestBehavior : MonoBehaviour { public PickupIndex dropPickup; }
     public class ShopTerminalBehavior : MonoBehaviour { public PickupIndex dropPickup; }
     public class SummonMasterBehavior : MonoBehaviour { public GameObject masterPrefab; }
-    public class MoneyPack : MonoBehaviour { public uint goldReward = 25; }
+    public class MoneyPack : MonoBehaviour { }
 
     public class PurchaseInteraction : MonoBehaviour
     {

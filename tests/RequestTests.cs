@@ -95,9 +95,11 @@ public class RequestTests
         string state = host.Do("state");
         Assert.Contains("Player Player 1: Commando, money 100, items [Syringe x10, Hoof x5, Crowbar x5, Behemoth x3]", state);
         Assert.Contains("Player Host: Commando, money 100, items []", state);
-        host.Do("wait 1.6");
+        // The host's own drone is not the requester's summon.
+        host.Do("press Containers", "press Shops", "press Equipment Barrels", "press Loot Run", "press Loot Run", "wait 7");
         client.Do("press Empowered Summons");
         host.Do("wait 0.1", "press Approve");
         Assert.Equal("Request could not be applied", client.Status("wait 0.1"));
+        Assert.Contains("Minion Gunner Drone: items []", host.Do("state"));
     }
 }
