@@ -109,8 +109,9 @@ namespace WelmeDor
                     frozen++;
                 }
 
-                // Also true under full pause, because freeze already includes it.
-                if (freeze || practiceFullPause)
+                // Also true when only the AI is disabled, because a disabled AI leaves its last
+                // inputs set.
+                if (freeze || disableAi)
                 {
                     InputBankTest input = body.inputBank;
                     if (input != null)

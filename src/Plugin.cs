@@ -360,9 +360,9 @@ namespace WelmeDor
             foreach(CombatDirector d in RoR2.CombatDirector.instancesList)
             {
                 if(d==null||!d.enabled||d.teamIndex!=TeamIndex.Monster)continue;
-                // Extra credit is frame delta × creditMultiplier × (multiplier − 1). For example,
-                // 0.02 × 1 × (2 − 1) adds 0.02.
-                d.monsterCredit+=Time.deltaTime*d.creditMultiplier*(multiplier-1f);
+                // Extra credit is the 0.5 s interval in game time × creditMultiplier × (multiplier − 1).
+                // For example, 0.5 × 1 × (2 − 1) adds 0.5.
+                d.monsterCredit+=.5f*Time.timeScale*d.creditMultiplier*(multiplier-1f);
                 // The spawn timer is capped at 1/multiplier with a 0.1 floor, so 8x gives 0.125 s.
                 d.monsterSpawnTimer=Mathf.Min(d.monsterSpawnTimer,Mathf.Max(.1f,1f/multiplier));
             }
@@ -454,10 +454,10 @@ namespace WelmeDor
         }
         private void ToggleOrRequestShrineChance()
         {
-            // The host toggles locally. A client asks for the opposite of its own flag, where a
+            // The host toggles locally. A client toggles its own flag and asks for it, where a
             // value of 0.5 or more means guaranteed.
             if(NetworkServer.active){guaranteedShrineChance=!guaranteedShrineChance;ApplyRunAction(6,guaranteedShrineChance?1f:0f);return;}
-            RequestOrApply(6,guaranteedShrineChance?0f:1f);
+            guaranteedShrineChance=!guaranteedShrineChance;RequestOrApply(6,guaranteedShrineChance?1f:0f);
         }
         private void ScaleChargeRate(ref float rate)
         {

@@ -159,7 +159,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float deltaTime, unscaledTime;
+        public static float deltaTime, unscaledTime, timeScale = 1f;
     }
 
     public struct Vector3

@@ -50,7 +50,7 @@ public class HostToolTests
         Assert.Contains("[Spawn Pressure: 8x]", w.Do("menu"));
         start = w.Number(@"credit ([\d.]+)");
         w.Do("wait 2");
-        Assert.InRange(w.Number(@"credit ([\d.]+)") - start, 3.5f, 5.5f);
+        Assert.InRange(w.Number(@"credit ([\d.]+)") - start, 12f, 20f);
     }
 
     [Fact]
@@ -68,7 +68,7 @@ public class HostToolTests
         w.Do("press Freeze Enemies", "wait 0.2");
         Assert.All(w.Do("state").Split('\n').Where(l => l.StartsWith("Monster")), l => Assert.Contains("frozen True, AI on", l));
         w.Do("press Freeze Enemies", "press Disable Enemy AI", "wait 0.2");
-        Assert.All(w.Do("state").Split('\n').Where(l => l.StartsWith("Monster")), l => Assert.Contains("frozen False, AI off", l));
+        Assert.All(w.Do("state").Split('\n').Where(l => l.StartsWith("Monster")), l => Assert.Contains("frozen False, AI off, firing False", l));
         w.Do("press Disable Enemy AI", "press Full Pause", "wait 0.2");
         Assert.All(w.Do("state").Split('\n').Where(l => l.StartsWith("Monster")), l => Assert.Contains("frozen True, AI off, firing False", l));
         Assert.Equal("Enemies resumed", w.Status("press Resume Enemies"));

@@ -44,6 +44,7 @@ public class RequestTests
         Assert.Equal("Approved 3 request(s)", host.Status("press Approve All"));
         for (int i = 0; i < 2; i++) { client.Do("press Shrine of Chance"); host.Do("wait 1.6"); }
         Assert.Equal("Rejected 2 request(s)", host.Status("press Reject All"));
+        Assert.EndsWith("Ana - Host rejected: Shrine of Chance NORMAL", History(host)[0]);
         Assert.Contains("No pending request", host.Do("menu"));
         Assert.Equal(5, History(host).Length);
         client.Do("press Instant Teleporter Charge", "press Instant Teleporter Charge");
