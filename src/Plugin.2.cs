@@ -832,7 +832,7 @@ namespace WelmeDor
             // enemies sit at 0°, 90°, 180° and 270°, enemySpawnDistance from the player's feet.
             for (int i = 0; i < Mathf.Clamp(enemyQuantity, 1, 25); i++)
             {
-                float angle = i * Mathf.PI * 2f / Mathf.Max(1, enemyQuantity);
+                float angle = i * Mathf.PI * 2f / Mathf.Clamp(enemyQuantity, 1, 25);
                 Vector3 offset = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * enemySpawnDistance;
                 Vector3 position = player.footPosition + offset;
                 GameObject gameObject = Instantiate(prefab, position, Quaternion.identity);

@@ -20,6 +20,7 @@ namespace WelmeDor
         Run trackedRun;float lastRunTime,realSessionTime,nextDifficultyRecalc;int trackedStageClearCount=-1;
         string pendingCheckpointRaw="";bool pendingCheckpointRestore;Coroutine pendingRestoreCoroutine;float saveQuitConfirmUntil;
         int spawnPressureMode;float nextSpawnPressureApply;bool guaranteedShrineChance;readonly HashSet<HoldoutZoneController> hookedZones=new HashSet<HoldoutZoneController>();
+        readonly Dictionary<ShrineChanceBehavior,float[]> shrineDefaults=new Dictionary<ShrineChanceBehavior,float[]>();
         readonly Queue<PendingHostRequest> requestQueue=new Queue<PendingHostRequest>();readonly List<string> requestHistory=new List<string>();readonly Dictionary<int,float> requestCooldowns=new Dictionary<int,float>();
         RunControlRequest pendingRequest;NetworkConnection pendingConnection;bool autoApproveRequests,serverHandlerRegistered;NetworkClient registeredClient;
         readonly Dictionary<string,List<LoadoutEntry>> opLoadouts=new Dictionary<string,List<LoadoutEntry>>();string loadedLoadoutCharacter="";
@@ -447,9 +448,12 @@ namespace WelmeDor
                 if(shrine==null)continue;
                 if(guaranteedShrineChance)
                 {
+                    // The shrine's own values are kept so that turning the mode off gives them back.
+                    if(!shrineDefaults.ContainsKey(shrine))shrineDefaults[shrine]=new[]{shrine.failureChance,shrine.failureWeight};
                     shrine.failureChance=0f;
                     shrine.failureWeight=0f;
                 }
+                else if(shrineDefaults.TryGetValue(shrine,out var saved)){shrine.failureChance=saved[0];shrine.failureWeight=saved[1];shrineDefaults.Remove(shrine);}
             }
         }
         private void ToggleOrRequestShrineChance()
@@ -486,9 +490,9 @@ namespace WelmeDor
             client.Send(28550,new RunControlRequest{action=action,value=value,requester=name,version=NetworkVersion});
             status="Request sent to host: "+ActionName(action,value);
         }
-        private void ApplyRunAction(int action,float value)
+        private bool ApplyRunAction(int action,float value)
         {
-            if(!NetworkServer.active){status="Host or single-player required";return;}
+            if(!NetworkServer.active){status="Host or single-player required";return false;}
             if(action==1)
             {
                 // Difficulty is clamped to 0 to 50 and teleporter to 0.25 to 10, whatever a client
@@ -510,10 +514,12 @@ namespace WelmeDor
             else if(action==3)
             {
                 var tp=TeleporterInteraction.instance;
-                if(tp==null||tp.holdoutZoneController==null){status="No active teleporter found";return;}
+                if(tp==null||tp.holdoutZoneController==null){status="No active teleporter found";return false;}
                 tp.holdoutZoneController.FullyChargeHoldoutZone();
                 status="Teleporter fully charged";
             }
+            else return false;
+            return true;
         }
         private void OnServerRequest(NetworkMessage netMsg)
         {
@@ -543,7 +549,7 @@ namespace WelmeDor
             }
             else{requestQueue.Enqueue(new PendingHostRequest{connection=netMsg.conn,request=r});status="Queued request from "+r.requester+" ("+requestQueue.Count+" waiting)";}
         }
-        private bool ApplyApprovedRunAction(int action,float value){ApplyRunAction(action,value);return true;}
+        private bool ApplyApprovedRunAction(int action,float value){return ApplyRunAction(action,value);}
         private void AddRequestHistory(string text)
         {
             // History is newest first and capped at 20 entries.
