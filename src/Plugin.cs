@@ -458,10 +458,11 @@ namespace WelmeDor
         }
         private void ToggleOrRequestShrineChance()
         {
-            // The host toggles locally. A client toggles its own flag and asks for it, where a
+            // Host and client both toggle their own flag. The host applies it and a client asks for it, where a
             // value of 0.5 or more means guaranteed.
-            if(NetworkServer.active){guaranteedShrineChance=!guaranteedShrineChance;ApplyRunAction(6,guaranteedShrineChance?1f:0f);return;}
-            guaranteedShrineChance=!guaranteedShrineChance;RequestOrApply(6,guaranteedShrineChance?1f:0f);
+            guaranteedShrineChance=!guaranteedShrineChance;
+            if(NetworkServer.active){ApplyRunAction(6,guaranteedShrineChance?1f:0f);return;}
+            RequestOrApply(6,guaranteedShrineChance?1f:0f);
         }
         private void ScaleChargeRate(ref float rate)
         {
