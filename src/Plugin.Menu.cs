@@ -6,7 +6,7 @@ using UnityEngine.Networking;
 
 namespace WelmeDor
 {
-    [BepInPlugin("com.welmedor.lorbetix","Lorbetix","4.5.19")]
+    [BepInPlugin("com.welmedor.lorbetix","Lorbetix",NetworkVersion)]
     public sealed partial class Plugin : BaseUnityPlugin
     {
         bool showMenu=true;Rect menuRect=new Rect(20f,20f,420f,900f);

@@ -526,7 +526,7 @@ namespace WelmeDor
         {
             RunControlRequest r=netMsg.ReadMessage<RunControlRequest>();
             // A version mismatch is rejected before the cooldown, so it does not start one.
-            if(r.version!=NetworkVersion){netMsg.conn.Send(28551,new RunControlResponse{approved=false,message="Lorbetix version mismatch. Both players need v4.5.19"});return;}
+            if(r.version!=NetworkVersion){netMsg.conn.Send(28551,new RunControlResponse{approved=false,message="Lorbetix version mismatch. Both players need v"+NetworkVersion});return;}
             // The cooldown is per connection id and lasts 1.5 s. Requests without a connection
             // share id -1. The time is stamped before approval, so queued requests count too.
             int who=netMsg.conn!=null?netMsg.conn.connectionId:-1;float previous;
