@@ -91,7 +91,7 @@ namespace WelmeDor
             bool disableAi = practiceDisableAI || practiceFullPause;
             int frozen = 0;
             int inputsStopped = 0;
-            int positionsStopped = 0;
+            int aiControllers = 0;
             foreach (CharacterBody body in practiceBodies)
             {
                 if (body == null)
@@ -139,10 +139,10 @@ namespace WelmeDor
                     ai.enabled = wanted;
                 }
                 // Counts every live AI controller, whether it was changed or not.
-                positionsStopped++;
+                aiControllers++;
             }
             status = "Practice: " + inputsStopped + " movement inputs stopped, " +
-                frozen + " frozen, " + positionsStopped + " AI controllers";
+                frozen + " frozen, " + aiControllers + " AI controllers";
         }
 
         private void UpdatePracticeState()
@@ -315,7 +315,7 @@ namespace WelmeDor
             // around droplets, 0.55 around ground pickups and money, so objects do not sit on a
             // single point.
             Vector3 p = body.footPosition + Vector3.up * 0.35f;
-            int dr = 0, gr = 0, money = 0, skipped = 0;
+            int droplets = 0, ground = 0, money = 0, skipped = 0;
             foreach (PickupDropletController drop in FindObjectsOfType<PickupDropletController>())
             {
                 if (drop == null || drop.gameObject == null)
@@ -330,7 +330,7 @@ namespace WelmeDor
                 }
                 drop.transform.position = p + UnityEngine.Random.insideUnitSphere * 0.35f;
                 drop.ForcePickupInitialization();
-                dr++;
+                droplets++;
             }
             foreach (GenericPickupController pickup in InstanceTracker.GetInstancesList<GenericPickupController>().ToArray())
             {
@@ -346,7 +346,7 @@ namespace WelmeDor
                 }
                 pickup.transform.position = p + UnityEngine.Random.insideUnitSphere * 0.55f;
                 pickup.StartWaitTime();
-                gr++;
+                ground++;
             }
             // Money packs: several components can share one GameObject; only move each object once.
             HashSet<GameObject> moved = new HashSet<GameObject>();
@@ -367,10 +367,10 @@ namespace WelmeDor
                 c.transform.position = p + UnityEngine.Random.insideUnitSphere * 0.55f;
                 money++;
             }
-            status = "Gathered " + dr + " droplet(s), " + gr + " ground pickup(s), and " + money +
+            status = "Gathered " + droplets + " droplet(s), " + ground + " ground pickup(s), and " + money +
                 " money pack(s); skipped " + skipped;
             // Returns only moved objects. Skipped pickups are reported in status but not counted.
-            return dr + gr + money;
+            return droplets + ground + money;
         }
 
         private void GatherStageDrops()
@@ -578,9 +578,9 @@ namespace WelmeDor
             lootRunCoroutine = StartCoroutine(LootRunRoutine(target));
         }
 
+        /// <summary>Opens safe chests/barrels/shops/drones/terminals for the selected player, then gathers dropped items.</summary>
         private System.Collections.IEnumerator LootRunRoutine(CharacterBody target)
         {
-            /// <summary>Opens safe chests/barrels/shops/drones/terminals for the selected player, then gathers dropped items.</summary>
             lootRunActive = true;
             int opened = 0, drones = 0, shopsOpened = 0, skipped = 0, failed = 0, gathered = 0;
             Interactor activator = target != null ? target.GetComponent<Interactor>() : null;

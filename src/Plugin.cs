@@ -66,11 +66,10 @@ namespace WelmeDor
                 lastSubsystemError="Checkpoint validation: missing survivor or stage";
                 return false;
             }
-            var ck=map;
             var active=SceneManager.GetActiveScene();
             // A checkpoint only restores onto the stage it was saved on, and nothing is changed
             // before this check passes.
-            if(!string.Equals(ck,active.name,StringComparison.OrdinalIgnoreCase))
+            if(!string.Equals(map,active.name,StringComparison.OrdinalIgnoreCase))
             {
                 status="Checkpoint stage does not match the active stage";
                 return false;
@@ -151,12 +150,12 @@ namespace WelmeDor
             // global backup. Backups are tried only when allowBackup is set. Returns "" when no
             // slot passes the header check.
             usedBackup=false;
-            string themed=SaveKey();
-            string raw=Config.Bind("Run Saves",themed+"_Primary","").Value;
+            string key=SaveKey();
+            string raw=Config.Bind("Run Saves",key+"_Primary","").Value;
             if(IsCheckpointHeaderValid(raw))return raw;
             if(allowBackup)
             {
-                raw=Config.Bind("Run Saves",themed+"_Backup","").Value;
+                raw=Config.Bind("Run Saves",key+"_Backup","").Value;
                 if(IsCheckpointHeaderValid(raw)){usedBackup=true;return raw;}
             }
             raw=Config.Bind("Run Saves","Global_Primary","").Value;
